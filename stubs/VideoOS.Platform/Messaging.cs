@@ -52,4 +52,23 @@ namespace VideoOS.Platform.Messaging
         public string Parameter { get; set; }
         public object SyncObject { get; set; }
     }
+
+    public class DriverResponseData
+    {
+        public string Response { get; set; }
+        public bool Success { get; set; }
+        public object SyncObject { get; set; }
+    }
+
+    public class PTZAUXCommandData
+    {
+        public int AuxNumber { get; set; }
+        public bool On { get; set; }
+    }
+
+    public class PlaybackCommandData
+    {
+        public string Command { get; set; }
+        public double Speed { get; set; }
+    }
 }
