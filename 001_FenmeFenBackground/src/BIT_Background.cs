@@ -974,6 +974,7 @@ namespace FenmeFen.Background
                         || par1 == "21")
                     {
                         camera.hasAutoDome = true;
+                        camera.hasPtz = true;
                     }
                 }
                 else if (output.Contains("041201"))
@@ -1560,10 +1561,10 @@ namespace FenmeFen.Background
                     }
                     else
                     {
-                        // An entry made on this path holds no metadata sources. The live source is
-                        // still initialised below, but the replay handler returns early for this
-                        // viewer because _metadataReplaySource stays null.
+                        // An entry made on this path gets both metadata sources too.
                         BIT_CameraObj tmpCam = new BIT_CameraObj(cameraFQID);
+                        tmpCam._metadataSource = tmpLiveMetdataSource;
+                        tmpCam._metadataReplaySource = tmpReplayMetdataSource;
                         _cameraInfoLookUptable.TryAdd(imageViewerAddOn, tmpCam);
                     }
 
@@ -2197,6 +2198,11 @@ namespace FenmeFen.Background
                     }
                     int primitiveCounter = 0;
                     List<FrameworkElement> shapes = new List<FrameworkElement>();
+                    // A camera whose rules are switched ON gets them drawn under its objects.
+                    if (_RulesLookupUptable.TryGetValue(imageViewerAddOn.CameraFQID, out DrawRulesState rulesState) && rulesState == DrawRulesState.ON)
+                    {
+                        shapes.AddRange(ReadConfig(vcdRuleSetup, imageViewerAddOn, camerObject));
+                    }
                     foreach (KeyValuePair<UInt32, VCDObject> vcdObject in vcdObjects)
                     {
                         VCDObject obj = vcdObject.Value;
@@ -2245,7 +2251,7 @@ namespace FenmeFen.Background
                                     // or counters are pushed to the overlay for this frame.
                                     if (cameraCapa is null) { return; }
                                 }
-                                if (cameraCapa.hasObjects && BIT_OptionsDialogPlugin.EnablePlugin)
+                                if (cameraCapa.hasObjects && BIT_OptionsDialogPlugin.EnablePlugin && camerObject.HasCatPersmission())
                                 {
                                     // SmallObject and Unknown both use the unknown icon. An empty
                                     // class gets no icon at all.
