@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using FenmeFen.Background;
+using FenmeFen.Client;
 using ipp_dotnet__vcd_decoder;
 using VideoOS.Platform;
 using VideoOS.Platform.Background;
+using VideoOS.Platform.Client;
 
 namespace FenmeFen
 {
@@ -30,6 +32,7 @@ namespace FenmeFen
         private static Bitmap _treeNodeImage = new Bitmap(Ixdalin_CommonPluginFiles.Properties.Resources.Ixdalin_TopNode_16);
 
         private List<BackgroundPlugin> _backgroundPlugins = new List<BackgroundPlugin>();
+        private List<ViewItemToolbarPlugin> _viewItemToolbarPlugins = new List<ViewItemToolbarPlugin>();
 
         /// <summary>
         /// The data of a "BIT.ToolBar" message, and the capabilities kept for each camera.
@@ -58,11 +61,16 @@ namespace FenmeFen
         {
             EnvironmentManager.Instance.Log(false, "Ixdalin Enhanced Metadata", "Creating background plugin ...");
             _backgroundPlugins.Add(new BIT_Background());
+            foreach (ToolbarCommand command in Enum.GetValues(typeof(ToolbarCommand)))
+            {
+                _viewItemToolbarPlugins.Add(new BIT_ToolbarPlugin(command));
+            }
         }
 
         public override void Close()
         {
             _backgroundPlugins.Clear();
+            _viewItemToolbarPlugins.Clear();
         }
 
         public override Guid Id => FenmeFenPluginId;
@@ -74,5 +82,7 @@ namespace FenmeFen
         public override string VersionString => VersionInfo.VersionInfoString;
 
         public override List<BackgroundPlugin> BackgroundPlugins => _backgroundPlugins;
+
+        public override List<ViewItemToolbarPlugin> ViewItemToolbarPlugins => _viewItemToolbarPlugins;
     }
 }

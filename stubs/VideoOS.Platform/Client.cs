@@ -95,3 +95,32 @@ namespace VideoOS.Platform.Client
         }
     }
 }
+
+namespace VideoOS.Platform.Client
+{
+    /// <summary>
+    /// A button kind on the view item's toolbar; the host makes one instance for each view item.
+    /// </summary>
+    public abstract class ViewItemToolbarPlugin
+    {
+        public abstract Guid Id { get; }
+        public abstract string Name { get; }
+        public abstract ViewItemToolbarPluginInstance GenerateViewItemToolbarPluginInstance();
+    }
+
+    /// <summary>
+    /// One button on one view item's toolbar: the host shows Title and Icon, calls Init with the
+    /// view item's camera, Activate on a click and Close when the view item goes.
+    /// </summary>
+    public abstract class ViewItemToolbarPluginInstance
+    {
+        public string Title { get; protected set; }
+        public Bitmap Icon { get; protected set; }
+        public bool Enabled { get; protected set; } = true;
+        public bool Visible { get; protected set; } = true;
+
+        public abstract void Init(FQID cameraFQID);
+        public abstract void Activate();
+        public abstract void Close();
+    }
+}

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using VideoOS.Platform.Background;
+using VideoOS.Platform.Client;
 using VideoOS.Platform.Messaging;
 using VideoOS.Platform.RuleAction;
 
@@ -93,6 +94,7 @@ namespace VideoOS.Platform
         public virtual Image Icon => null;
         public virtual List<BackgroundPlugin> BackgroundPlugins => new List<BackgroundPlugin>();
         public virtual ActionManager ActionManager => null;
+        public virtual List<ViewItemToolbarPlugin> ViewItemToolbarPlugins => new List<ViewItemToolbarPlugin>();
 
         public abstract void Init();
         public abstract void Close();

@@ -16,6 +16,7 @@ namespace FenmeFen.Properties
         internal static Bitmap ico_pause_click => Load("ico_pause_click");
         internal static Bitmap ico_click_eye => Load("ico_click_eye");
         internal static Bitmap ico_click_lost => Load("ico_click_lost");
+        internal static Bitmap ico_toolbar => Load("ico_toolbar");
 
         private static Bitmap Load(string name)
         {
