@@ -58,7 +58,7 @@ namespace ipp_dotnet__vcd_decoder
                 decode(packet);
                 return true;
             }
-            catch (Exception e) when (e is EndOfStreamException || e is InvalidDataException || e is ArgumentException)
+            catch (Exception e) when (e is IOException || e is InvalidDataException || e is FormatException)
             {
                 return false;
             }
