@@ -63,10 +63,8 @@ namespace VideoOS.Platform.Live
     {
         public MetadataLiveSource(Item item)
         {
-            Item = item;
         }
 
-        public Item Item { get; }
         public bool LiveModeStart { get; set; }
 
         public event MetadataLiveContentHandler LiveContentEvent;
@@ -97,10 +95,7 @@ namespace VideoOS.Platform.Data
     {
         public MetadataPlaybackSource(Item item)
         {
-            Item = item;
         }
-
-        public Item Item { get; }
 
         public void Init()
         {
