@@ -1040,22 +1040,18 @@ namespace FenmeFen.Background
             if (Instance is null) return;
             if (!(currentCamera is null))
             {
-                // Nothing is stored for the currently selected camera, and an existing key is
-                // never overwritten. Edits to a stored object still take effect because callers
-                // change it in place.
-                if (Instance._currentSelectedCamera != currentCamera)
+                // An existing key is never overwritten. Edits to a stored object still take
+                // effect because callers change it in place.
+                if (!_cameraCapaLookUptable.ContainsKey(currentCamera))
                 {
-                    if (!_cameraCapaLookUptable.ContainsKey(currentCamera))
+                    _cameraCapaLookUptable.AddOrUpdate(currentCamera, receivedCapa, (key, existingVal) =>
                     {
-                        _cameraCapaLookUptable.AddOrUpdate(currentCamera, receivedCapa, (key, existingVal) =>
+                        if (receivedCapa != existingVal)
                         {
-                            if (receivedCapa != existingVal)
-                            {
-                                existingVal = receivedCapa;
-                            }
-                            return existingVal;
-                        });
-                    }
+                            existingVal = receivedCapa;
+                        }
+                        return existingVal;
+                    });
                 }
             }
         }

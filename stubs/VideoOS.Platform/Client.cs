@@ -57,17 +57,7 @@ namespace VideoOS.Platform.Client
         private readonly Dictionary<Guid, List<FrameworkElement>> _activeElements = new Dictionary<Guid, List<FrameworkElement>>();
         private readonly Dictionary<int, Bitmap> _overlays = new Dictionary<int, Bitmap>();
 
-        private FQID _cameraFQID;
-
-        /// <summary>
-        /// Each read hands out a new FQID naming the viewer's camera; FQIDs compare by Equals.
-        /// </summary>
-        public FQID CameraFQID
-        {
-            get { return _cameraFQID == null ? null : new FQID { ServerId = _cameraFQID.ServerId, ObjectId = _cameraFQID.ObjectId, Kind = _cameraFQID.Kind }; }
-            set { _cameraFQID = value; }
-        }
-
+        public FQID CameraFQID { get; set; }
         public string CameraName { get; set; }
         public System.Drawing.Size PaintSize { get; set; }
 
