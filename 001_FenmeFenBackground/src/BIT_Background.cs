@@ -120,7 +120,8 @@ namespace FenmeFen.Background
             ClientControl.Instance.NewImageViewerControlEvent -= new ClientControl.NewImageViewerControlHandler(NewImageViewerControlEvent);
             EnvironmentManager.Instance.UnRegisterReceiver(_applicationModeReceiver);
             EnvironmentManager.Instance.UnRegisterReceiver(_themeChangedReceiver);
-
+            EnvironmentManager.Instance.UnRegisterReceiver(_playModeReceiver);
+            _ptzKeepAliveTimer.Stop();
         }
 
         public override void Init()
@@ -145,7 +146,6 @@ namespace FenmeFen.Background
 
                 // Register for theme and playback change events
                 _themeChangedReceiver = EnvironmentManager.Instance.RegisterReceiver(ThemeChangedIndicationHandler, new MessageIdFilter(MessageId.SmartClient.ThemeChangedIndication));
-                // This receiver is not unregistered in Close, unlike the other two.
                 _playModeReceiver = EnvironmentManager.Instance.RegisterReceiver(PlayModeChangeHandler, new MessageIdFilter("SmartClient.PlaybackIndication"));
 
                 // The current theme is announced once at start-up, so listeners set up before any
@@ -463,10 +463,10 @@ namespace FenmeFen.Background
             //Start Keep Alive
             if ((sender == null) && BIT_OptionsDialogPlugin.EnableKeepAlive)
             {
-                // The handler is added again on every live-mode switch and removed only by
-                // DisableAllLiveConnections. Both calls must stay paired, or each tick would send
-                // keep-alives more than once.
+                // The handler is removed before it is added, so repeated live-mode switches
+                // leave it attached once and each tick sends one keep-alive per camera.
                 _ptzKeepAliveTimer.Interval = 5000;
+                _ptzKeepAliveTimer.Elapsed -= new System.Timers.ElapsedEventHandler(_ptzTimer_Elapsed);
                 _ptzKeepAliveTimer.Elapsed += new System.Timers.ElapsedEventHandler(_ptzTimer_Elapsed);
                 _ptzKeepAliveTimer.AutoReset = true;
                 _ptzKeepAliveTimer.Start();
