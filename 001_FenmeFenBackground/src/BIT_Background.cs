@@ -347,8 +347,13 @@ namespace FenmeFen.Background
                 _imageViewerAddonState = ImageViewerAddonState.NOT_KNOWN;
                 DisableToolBarAllToolbars(null);
                 DisableAllLiveConnections(null);
-                // Only the unknown-mode path forgets the viewers. Re-entering live mode then has
-                // no entries to enable until viewers are set up again.
+                // Only the unknown-mode path forgets the viewers, and the forgotten entries are
+                // released. Re-entering live mode then has no entries to enable until viewers are
+                // set up again.
+                foreach (var addon in _cameraInfoLookUptable)
+                {
+                    addon.Value.Close();
+                }
                 _cameraInfoLookUptable.Clear();
                 _currentSelectedCamera = null;
             }
@@ -592,9 +597,9 @@ namespace FenmeFen.Background
                 {
                     if (_cameraInfoLookUptable.ContainsKey(addOn))
                     {
-                        // Removing the entry is all the cleanup done here. The metadata sources it
-                        // held are not closed.
+                        // The removed entry closes its metadata sources and releases its receiver.
                         _cameraInfoLookUptable.TryRemove(addOn, out var removedcamobj);
+                        removedcamobj?.Close();
                         removedcamobj = null;
                     }
                 }
@@ -1532,12 +1537,13 @@ namespace FenmeFen.Background
                 {
                     // An existing entry is replaced by a fresh camera object that carries both
                     // metadata sources. Any per-camera state held in the old object, such as
-                    // counters or stored positions, is dropped.
+                    // counters or stored positions, is dropped, and the old object is released.
                     if (_cameraInfoLookUptable.ContainsKey(imageViewerAddOn))
                     {
                         BIT_CameraObj tmpCam = null;
 
                         var removeSuccess = _cameraInfoLookUptable.TryRemove(imageViewerAddOn, out tmpCam);
+                        tmpCam?.Close();
                         BIT_CameraObj newCamObj = new BIT_CameraObj(cameraFQID);
                         newCamObj._metadataSource = tmpLiveMetdataSource;
                         newCamObj._metadataReplaySource = tmpReplayMetdataSource;

@@ -259,8 +259,19 @@ namespace FenmeFen.Background
         }
 
         /// <summary>
-        /// The finalizer runs on the finalizer thread, and the receiver stays registered until it
-        /// runs.
+        /// The owner calls this when it drops the object: the metadata sources are closed, and the
+        /// response receiver, which would keep the object alive, is unregistered so the finalizer
+        /// can run.
+        /// </summary>
+        internal void Close()
+        {
+            _metadataSource?.Close();
+            _metadataReplaySource?.Close();
+            EnvironmentManager.Instance.UnRegisterReceiver(_ResponseMessageParser);
+        }
+
+        /// <summary>
+        /// The finalizer runs on the finalizer thread, once Close has unregistered the receiver.
         /// </summary>
         ~BIT_CameraObj()
         {

@@ -105,5 +105,9 @@ namespace VideoOS.Platform.Data
         {
             return null;
         }
+
+        public void Close()
+        {
+        }
     }
 }
