@@ -23,8 +23,8 @@ namespace FenmeFen.Background
     /// </summary>
     enum ACCESSSTATE { UNKOWN=0, GRANTED=1, DENIED=2 };
     /// <summary>
-    /// NOT_SET means no driver response has been seen yet; _ResponseHandler moves it to
-    /// NOT_IXDALIN on any response and to IS_IXDALIN when this camera's response parses.
+    /// NOT_SET means no driver response for this camera has been seen yet; _ResponseHandler moves
+    /// it to NOT_IXDALIN on any such response and to IS_IXDALIN when this camera's response parses.
     /// </summary>
     enum IXDALINCam { NOT_SET = 0, IS_IXDALIN = 1, NOT_IXDALIN = 2 };
 
@@ -182,9 +182,9 @@ namespace FenmeFen.Background
 
         private Object _ResponseHandler(Message message, FQID destination, FQID sender)
         {
-            // Any driver response, even one meant for another camera, marks a still-undecided
-            // camera as NOT_IXDALIN.
-            if (IsIxdalin == IXDALINCam.NOT_SET) 
+            // Any driver response that answers this camera marks a still-undecided camera as
+            // NOT_IXDALIN; responses meant for other cameras leave it undecided.
+            if (IsIxdalin == IXDALINCam.NOT_SET && (message.Data as DriverResponseData)?.SyncObject is FQID answered && answered.ObjectId == _CameraFQID.ObjectId)
             {
                 IsIxdalin = IXDALINCam.NOT_IXDALIN;
             }
