@@ -1646,10 +1646,10 @@ namespace FenmeFen.Background
                     bool isLastFrag = true;
 
                     byte[] data1 = Ixdalin_CommonPluginFiles.MetadataExtractor.GetVCData(newContent.GetMetadataString(), ref isLastFrag);
-                    // A packet that yields no data counts toward a retry budget. On the sixth
-                    // empty packet, the viewer's recorded and live handlers are detached, the
-                    // overlay is cleared and the live source is closed. The property-changed and
-                    // close handlers stay attached.
+                    // A packet that yields no data counts toward a retry budget, and a packet with
+                    // data resets it. On the sixth empty packet in a row, the viewer's recorded and
+                    // live handlers are detached, the overlay is cleared and the live source is
+                    // closed. The property-changed and close handlers stay attached.
                     if (data1 is null)
                     {
                         _cameraInfoLookUptable[imageViewerAddOn]._vcdDecoderetries = _cameraInfoLookUptable[imageViewerAddOn]._vcdDecoderetries + 1;
@@ -1666,6 +1666,10 @@ namespace FenmeFen.Background
 
                             return;
                         }
+                    }
+                    else
+                    {
+                        _cameraInfoLookUptable[imageViewerAddOn]._vcdDecoderetries = 0;
                     }
                     // A false result is taken to mean the packet was a fragment or could not be
                     // decoded yet. Nothing is drawn until a complete packet decodes.
@@ -1687,8 +1691,9 @@ namespace FenmeFen.Background
                                 if (prop.Key == "GisPoint")
                                 {
                                    // The point is written as longitude then latitude, with two
-                                   // decimals, for example "POINT (12.35 48.10)".
-                                   string tmp = string.Format("POINT ({0:0.00} {1:0.00})", tmpPos.m_longitude, tmpPos.m_latitude);
+                                   // decimals and a decimal point whatever the locale, for
+                                   // example "POINT (12.35 48.10)".
+                                   string tmp = string.Format(CultureInfo.InvariantCulture, "POINT ({0:0.00} {1:0.00})", tmpPos.m_longitude, tmpPos.m_latitude);
                                    prop.Value = tmp;
                                 }
 
@@ -1696,7 +1701,7 @@ namespace FenmeFen.Background
                                 {                               
                                         // Pan angle is stored as pan / 180 − 1 with one decimal.
                                         // For example, 270 gives 0.5 and 90 gives −0.5.
-                                        string tmp = string.Format("{0:0.0}", tmpPos.m_panAngle/180 - 1);
+                                        string tmp = string.Format(CultureInfo.InvariantCulture, "{0:0.0}", tmpPos.m_panAngle/180 - 1);
                                         prop.Value = tmp;                               
                                 }
                             }
