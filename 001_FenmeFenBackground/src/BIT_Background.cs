@@ -289,19 +289,19 @@ namespace FenmeFen.Background
         {
         }
 
-        private void clearOverlaysfromAddons()
+        private void clearOverlaysfromAddons(ImageViewerAddOn sender)
         {
             try
             {
                 foreach (var addon in _activeImageViewerAddOns)
                 {
-                    if (addon != null)
+                    if (addon != null && (sender == null || sender == addon))
                     {
                         //must do overlay on UI thread
                         ClientControl.Instance.CallOnUiThread(() =>
                         {
-                            // Clears the status icon and empties the active-elements layer, for
-                            // every viewer, not just the one that stopped.
+                            // Clears the status icon and empties the active-elements layer of the
+                            // viewer that stopped, or of every viewer when no sender is given.
                             addon.ClearOverlay(_UNIFIED_OVERLAY);
 
                             if (_OverlayLookupUptable.ContainsKey(addon))
@@ -748,7 +748,7 @@ namespace FenmeFen.Background
             DisableAllLiveConnections(source);
             // The selection is cleared so the next setup for any camera creates its entry again.
             _currentSelectedCamera = null;
-            clearOverlaysfromAddons();
+            clearOverlaysfromAddons(source);
         }
 
         private void ImageViewerAddOn_PropertyChangedEvent(object sender, EventArgs e)
