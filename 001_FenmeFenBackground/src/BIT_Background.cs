@@ -2011,7 +2011,7 @@ namespace FenmeFen.Background
                         }
                     }
                     else
-                        newPoint1 = new Point(Convert.ToInt32(points.Points[indexLine].X + (distnext * Math.Sin(angleRot))), Convert.ToInt32(points.Points[indexLine].Y + (distnext * Math.Cos(angleRot))));
+                        newPoint1 = new Point(Convert.ToInt32(points.Points[indexLine].X + (distStart * Math.Sin(angleRot))), Convert.ToInt32(points.Points[indexLine].Y + (distStart * Math.Cos(angleRot))));
                     polygon.Points.Add(newPoint1);
 
                     Point newPoint2 = new System.Windows.Point(Convert.ToInt32(points.Points[indexLine + 1].X + (distnext * Math.Sin(angleRot))), Convert.ToInt32(points.Points[indexLine + 1].Y + (distnext * Math.Cos(angleRot))));

@@ -319,7 +319,7 @@ namespace FenmeFen.Background
                         // Perpendicular offset: sin and cos of the segment angle move the point by
                         // distance times the unit normal, for example a horizontal segment with
                         // distance 20 moves y by +20.
-                        pts.Points.Add(new System.Windows.Point(Convert.ToInt32(points.Points[i].X + (iDistanceB) * Math.Sin(dSlope_a)), Convert.ToInt32(points.Points[i].Y + (iDistanceB) * Math.Cos(dSlope_a))));
+                        pts.Points.Add(new System.Windows.Point(Convert.ToInt32(points.Points[i].X + (iDistanceA) * Math.Sin(dSlope_a)), Convert.ToInt32(points.Points[i].Y + (iDistanceA) * Math.Cos(dSlope_a))));
                     }
                     // 2, Unterer Punkt bei letztem Match 
                     pts.Points.Add(new System.Windows.Point(Convert.ToInt32(points.Points[i + 1].X + (iDistanceB) * Math.Sin(dSlope_a)), Convert.ToInt32(points.Points[i + 1].Y + (iDistanceB) * Math.Cos(dSlope_a))));
