@@ -26,8 +26,8 @@ namespace impl
 	// CONSTRUCTOR (no-args)
 	public MapTraits()
 		{	
-		// Without a caller-supplied predicate, keys are ordered by Module1.LessThan.
-		comp = new BinaryDelegate<uint , uint, bool> (Module1.LessThan);
+		// Without a caller-supplied predicate, keys are ordered by KeyOrder.LessThan.
+		comp = new BinaryDelegate<uint , uint, bool> (KeyOrder.LessThan);
 		_Multi = false;
 		}
 

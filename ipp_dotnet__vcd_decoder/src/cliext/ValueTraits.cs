@@ -5,7 +5,7 @@ namespace cliext
     /// <summary>
     /// The default key order of the decoder's alarm map: ascending object id.
     /// </summary>
-    internal static class Module1
+    internal static class KeyOrder
     {
         public static bool LessThan(uint left, uint right)
         {
