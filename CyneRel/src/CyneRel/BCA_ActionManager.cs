@@ -116,15 +116,15 @@ namespace CyneRel
                     {
                         // The text name is turned into a hex parameter string; the exact encoding
                         // is decided by RcpCommand.
-                        RcpCommand rpcCmd = new RcpCommand();
+                        RcpCommand rcpCmd = new RcpCommand();
 
-                        String hexString = rpcCmd.GetRcpCommand(MyCmd).getCmd("");
+                        String hexString = rcpCmd.GetRcpCommand(MyCmd).getCmd("");
 
                         EnvironmentManager.Instance.Log(false, "Ixdalin Enhanced Metadata Actions: ExecuteAction", "Command: " + MyCmd + " --> " + hexString);
 
                         // The message is addressed to this one FQID, so each camera gets its own
                         // separate message.
-                        EnvironmentManager.Instance.PostMessage(new Message("Control.DriverCommand", (object)new DriverCommandData()
+                        EnvironmentManager.Instance.PostMessage(new Message("Control.DriverCommand", new DriverCommandData()
                         {
                             Command = RcpCommand.IxdalinGetCommand,
                             Parameter = hexString
