@@ -683,8 +683,7 @@ namespace FenmeFen.Background
             // entities.
             _counterFont = (Font)conv.ConvertFromString(System.Net.WebUtility.HtmlDecode(BIT_OptionsDialogPlugin.FontCounter));
             _colorObjectProp = System.Drawing.ColorTranslator.FromHtml(BIT_OptionsDialogPlugin.ColorObjectProperties);
-            var conv1 = new FontConverter();
-            _fontObjectProp = (Font)conv1.ConvertFromString(System.Net.WebUtility.HtmlDecode(BIT_OptionsDialogPlugin.FontObjectProperties));
+            _fontObjectProp = (Font)conv.ConvertFromString(System.Net.WebUtility.HtmlDecode(BIT_OptionsDialogPlugin.FontObjectProperties));
         }
 
         private void OnLiveStatusEvent(object sender, LiveStatusEventArgs args)
@@ -929,7 +928,6 @@ namespace FenmeFen.Background
         public void parseResponse(String responseData, VideoOS.Platform.FQID camFQID)
         {
             BCA_Definition.ToolBarMessageData camera = new BCA_Definition.ToolBarMessageData();
-            BCA_Definition.ToolBarMessageData value;
             // The capability object found for the camera is changed in place. When none exists, a
             // new one is filled in, and addorupdateCapa then stores it only if the key is still
             // missing.
@@ -937,8 +935,7 @@ namespace FenmeFen.Background
             {
                 if (_cameraCapaLookUptable.ContainsKey(camFQID))
                 {
-                    _cameraCapaLookUptable.TryGetValue(camFQID, out value);
-                    camera = value;
+                    _cameraCapaLookUptable.TryGetValue(camFQID, out camera);
                 }
             }
             // camera is never null here. Both branches above assign a non-null value.
@@ -1123,18 +1120,18 @@ namespace FenmeFen.Background
                                 // Normalised coordinates are clamped to 0..1 and then scaled to
                                 // the paint size. For example, 0.25 on a 640-pixel-wide view gives
                                 // x = 160, and -0.1 gives 0.
-                                camerObject._primitive_Field[primitiveCounter + indexPR].Points.Add(new Point((double)Convert.ToInt32(Math.Min(Math.Max(pairs.Key, 0), 1) * imageWidth),
-                             (double)Convert.ToInt32(Math.Min(Math.Max(pairs.Value, 0), 1) * imageHeight)));
+                                camerObject._primitive_Field[primitiveCounter + indexPR].Points.Add(new Point(Convert.ToInt32(Math.Min(Math.Max(pairs.Key, 0), 1) * imageWidth),
+                             Convert.ToInt32(Math.Min(Math.Max(pairs.Value, 0), 1) * imageHeight)));
                             }
                             else if (vcdRSu.m_primitves[indexPR].m_primitiveName.Contains("Line"))
                             {
-                                camerObject._primitive_Line[primitiveCounter + indexPR].Points.Add(new Point((double)Convert.ToInt32(Math.Min(Math.Max(pairs.Key, 0), 1) * imageWidth),
-                         (double)Convert.ToInt32(Math.Min(Math.Max(pairs.Value, 0), 1) * imageHeight)));
+                                camerObject._primitive_Line[primitiveCounter + indexPR].Points.Add(new Point(Convert.ToInt32(Math.Min(Math.Max(pairs.Key, 0), 1) * imageWidth),
+                         Convert.ToInt32(Math.Min(Math.Max(pairs.Value, 0), 1) * imageHeight)));
                             }
                             else if (vcdRSu.m_primitves[indexPR].m_primitiveName.Contains("Route"))
                             {
-                                camerObject._primitive_Route[primitiveCounter + indexPR].Points.Add(new Point((double)Convert.ToInt32(Math.Min(Math.Max(pairs.Key, 0), 1) * imageWidth),
-                         (double)Convert.ToInt32(Math.Min(Math.Max(pairs.Value, 0), 1) * imageHeight)));
+                                camerObject._primitive_Route[primitiveCounter + indexPR].Points.Add(new Point(Convert.ToInt32(Math.Min(Math.Max(pairs.Key, 0), 1) * imageWidth),
+                         Convert.ToInt32(Math.Min(Math.Max(pairs.Value, 0), 1) * imageHeight)));
 
                             }
                         }
@@ -1152,13 +1149,11 @@ namespace FenmeFen.Background
                                 camerObject._primitive_Line[primitiveCounter + indexPR].Stroke = new SolidColorBrush() { Color = Color.FromRgb(_colorObjectTrace.R, _colorObjectTrace.G, _colorObjectTrace.B) };
                                 shapes.Add(camerObject._primitive_Line[primitiveCounter + indexPR]);
 
-                                var currentdir = vcdRSu.m_primitves[indexPR].m_primitiveDirection.ToString();
                                 // A direction of "0" means no arrows are drawn. Any other value is
                                 // handed to DrawArrows, which only draws for "1" or "2".
                                 if (vcdRSu.m_primitves[indexPR].m_primitiveDirection.ToString() != "0")
                                 {
-                                    List<Path> arrowPath = new List<Path>();
-                                    arrowPath = DrawArrows(imageViewerAddOn, camerObject._primitive_Line[primitiveCounter + indexPR], vcdRSu.m_primitves[indexPR].m_primitiveDirection.ToString(), "Line");
+                                    List<Path> arrowPath = DrawArrows(imageViewerAddOn, camerObject._primitive_Line[primitiveCounter + indexPR], vcdRSu.m_primitves[indexPR].m_primitiveDirection.ToString(), "Line");
                                     if (arrowPath.Count > 0)
                                     {
                                         shapes.AddRange(arrowPath);
@@ -1173,8 +1168,7 @@ namespace FenmeFen.Background
                                 if (vcdRSu.m_primitves[indexPR].m_primitiveDirection.ToString() != "0")
                                 {
 
-                                    List<Path> arrowPath = new List<Path>();
-                                    arrowPath = DrawArrows(imageViewerAddOn, camerObject._primitive_Route[primitiveCounter + indexPR], vcdRSu.m_primitves[indexPR].m_primitiveDirection.ToString(), "Route");
+                                    List<Path> arrowPath = DrawArrows(imageViewerAddOn, camerObject._primitive_Route[primitiveCounter + indexPR], vcdRSu.m_primitves[indexPR].m_primitiveDirection.ToString(), "Route");
                                     if (arrowPath.Count > 0)
                                     {
                                         shapes.AddRange(arrowPath);
@@ -1184,8 +1178,7 @@ namespace FenmeFen.Background
                                 // The Route outline comes from FindNodes. It reads one distance
                                 // entry per route point, so the distance list must be at least as
                                 // long as the point list.
-                                Polygon arrowPath1 = new Polygon();
-                                arrowPath1 = FindNodes(imageViewerAddOn, camerObject._primitive_Route[primitiveCounter + indexPR], vcdRSu.m_primitves[indexPR].m_primitiveDistance, "Route", imageWidth, imageHeight);
+                                Polygon arrowPath1 = FindNodes(imageViewerAddOn, camerObject._primitive_Route[primitiveCounter + indexPR], vcdRSu.m_primitves[indexPR].m_primitiveDistance, "Route", imageWidth, imageHeight);
                                 arrowPath1.Stroke = new SolidColorBrush() { Color = Color.FromRgb(_colorObjectTrace.R, _colorObjectTrace.G, _colorObjectTrace.B) };
                                 shapes.Add(arrowPath1);
                             }
@@ -1655,8 +1648,7 @@ namespace FenmeFen.Background
                         _cameraInfoLookUptable[imageViewerAddOn]._vcdDecoderetries = _cameraInfoLookUptable[imageViewerAddOn]._vcdDecoderetries + 1;
                         if (_cameraInfoLookUptable[imageViewerAddOn]._vcdDecoderetries > 5)
                         {
-                            BIT_CameraObj tmpobj = null;
-                            tmpobj = _cameraInfoLookUptable[imageViewerAddOn];
+                            BIT_CameraObj tmpobj = _cameraInfoLookUptable[imageViewerAddOn];
                             imageViewerAddOn.RecordedImageReceivedEvent -= ImageViewerAddOn_RecordedImageReceivedEvent;
                             imageViewerAddOn.StartLiveEvent -= ImageViewerAddOn_StartLiveEvent;
                             imageViewerAddOn.StopLiveEvent -= ImageViewerAddOn_StopLiveEvent;
@@ -1693,16 +1685,14 @@ namespace FenmeFen.Background
                                    // The point is written as longitude then latitude, with two
                                    // decimals and a decimal point whatever the locale, for
                                    // example "POINT (12.35 48.10)".
-                                   string tmp = string.Format(CultureInfo.InvariantCulture, "POINT ({0:0.00} {1:0.00})", tmpPos.m_longitude, tmpPos.m_latitude);
-                                   prop.Value = tmp;
+                                   prop.Value = string.Format(CultureInfo.InvariantCulture, "POINT ({0:0.00} {1:0.00})", tmpPos.m_longitude, tmpPos.m_latitude);
                                 }
 
                                 if (prop.Key == "CoverageDirection")
                                 {                               
                                         // Pan angle is stored as pan / 180 − 1 with one decimal.
                                         // For example, 270 gives 0.5 and 90 gives −0.5.
-                                        string tmp = string.Format(CultureInfo.InvariantCulture, "{0:0.0}", tmpPos.m_panAngle/180 - 1);
-                                        prop.Value = tmp;                               
+                                        prop.Value = string.Format(CultureInfo.InvariantCulture, "{0:0.0}", tmpPos.m_panAngle/180 - 1);
                                 }
                             }
                             try
@@ -1751,8 +1741,7 @@ namespace FenmeFen.Background
 
 
                     bool tmpPermission = false;
-                    BIT_CameraObj obj = null;
-                    obj = _cameraInfoLookUptable[imageViewerAddOn];
+                    BIT_CameraObj obj = _cameraInfoLookUptable[imageViewerAddOn];
                     if(camera.hasPtz)
                     {
                         obj.IsPTZ = PTZmode.IS_PTZ;
@@ -2144,7 +2133,7 @@ namespace FenmeFen.Background
                 else
                 {
                     Point newPoint2 = new Point(Convert.ToInt32(points.Points[indexLine - 1].X - (distnext * Math.Sin(angleRot1))), Convert.ToInt32(points.Points[indexLine - 1].Y - (distnext * Math.Cos(angleRot1))));
-                    polygon.Points.Add(newPoint2); ;
+                    polygon.Points.Add(newPoint2);
                 }
             }
 
@@ -2246,8 +2235,8 @@ namespace FenmeFen.Background
                                 }
                                 foreach (KeyValuePair<Double, Double> pairs in obj.getShape())
                                 {
-                                    camerObject._shapes[primitiveCounter].Points.Add(new Point((double)Convert.ToInt32(Math.Min(Math.Max(pairs.Key, 0), 1) * imageWidth),
-                                    (double)Convert.ToInt32(Math.Min(Math.Max(pairs.Value, 0), 1) * imageHeight)));
+                                    camerObject._shapes[primitiveCounter].Points.Add(new Point(Convert.ToInt32(Math.Min(Math.Max(pairs.Key, 0), 1) * imageWidth),
+                                    Convert.ToInt32(Math.Min(Math.Max(pairs.Value, 0), 1) * imageHeight)));
                                 }
 
                                 BCA_Definition.ToolBarMessageData cameraCapa = null;
@@ -2264,7 +2253,6 @@ namespace FenmeFen.Background
                                     // class gets no icon at all.
                                     if (obj.m_class == "SmallObject" || obj.m_class == "Unknown")
                                     {
-                                        var splittedObjClass = obj.m_class.Split(':');
                                         shapes.Add(CreateObjectClassFlag("unknown", bbX, bbY, imageHeight * 0.04));
                                     }
                                     else if (obj.m_class != "")
@@ -2279,8 +2267,8 @@ namespace FenmeFen.Background
                                 {
                                     // Trajectory points are not clamped, unlike the outline
                                     // points, so a trail can run past the edge of the view.
-                                    camerObject._trajectory[primitiveCounter].Points.Add(new Point((double)Convert.ToInt32(pairs.Key * imageWidth),
-                                    (double)Convert.ToInt32(pairs.Value * imageHeight)));
+                                    camerObject._trajectory[primitiveCounter].Points.Add(new Point(Convert.ToInt32(pairs.Key * imageWidth),
+                                    Convert.ToInt32(pairs.Value * imageHeight)));
                                 }
                                 camerObject._trajectory[primitiveCounter].Stroke = new SolidColorBrush() { Color = Color.FromRgb(_colorObjectTrace.R, _colorObjectTrace.G, _colorObjectTrace.B) };
                                 camerObject._trajectory[primitiveCounter].UseLayoutRounding = true;
@@ -2343,9 +2331,6 @@ namespace FenmeFen.Background
                                 camerObject._outOfBoundsMarker[primitiveCounter].Height = offHeight;
                                 if (obj.m_traj.Count > 0)
                                 {
-                                    // This angle is computed and never read. The marker position
-                                    // comes only from finalAngle below.
-                                    var angle = Math.Atan2((obj.m_traj[obj.m_traj.Count - 1].Key - 0.5), (obj.m_traj[obj.m_traj.Count - 1].Value - 0.5));
                                     var endktmpAngleX = obj.m_shape[0].Value - 0.5;
                                     var endktmpAngleY = obj.m_shape[0].Key - 0.5;
                                     // finalAngle is measured from the image centre (0.5, 0.5) to
@@ -2499,7 +2484,7 @@ namespace FenmeFen.Background
         {
             try
             {
-                Image shape = new Image(); ;
+                Image shape = new Image();
                 var splittedClassAtt = text.Split(':');
                 // Only the text before the first ':' picks the icon, without regard to case.
                 // Unknown classes get the unknown icon.

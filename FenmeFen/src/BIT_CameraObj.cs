@@ -100,7 +100,7 @@ namespace FenmeFen.Background
                 {
                     VideoOS.Platform.Util.SecurityAccess.CheckPermission(pluginId, "CONTROLTRACKING", _CameraFQID.ServerId);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     UserHasITrackerAccess = ACCESSSTATE.DENIED;
                 }
@@ -119,7 +119,7 @@ namespace FenmeFen.Background
                 {
                     VideoOS.Platform.Util.SecurityAccess.CheckPermission(pluginId, "SHOWCATEGORIES", _CameraFQID.ServerId);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     UserHasCatAccess = ACCESSSTATE.DENIED;
                 }

@@ -78,13 +78,11 @@ namespace FenmeFen.Background
                             {
                                 camerObject._primitive_Line[iKV + i].Stroke = new SolidColorBrush { Color = System.Windows.Media.Color.FromRgb(_colorObjectTrace.R, _colorObjectTrace.G, _colorObjectTrace.B) };
                                 Primitives.Add(camerObject._primitive_Line[iKV + i]);
-                                VCDrule.m_primitves[i].m_primitiveDirection.ToString();
                                 // Direction "0" means no arrows are drawn; "1" and "2" choose the
                                 // rotation in DrawArrows.
                                 if (VCDrule.m_primitves[i].m_primitiveDirection.ToString() != "0")
                                 {
-                                    List<System.Windows.Shapes.Path> Arrows = new List<System.Windows.Shapes.Path>();
-                                    Arrows = DrawArrows(imageViewerAddOn, camerObject._primitive_Line[iKV + i], VCDrule.m_primitves[i].m_primitiveDirection.ToString(), "Line");
+                                    List<System.Windows.Shapes.Path> Arrows = DrawArrows(imageViewerAddOn, camerObject._primitive_Line[iKV + i], VCDrule.m_primitves[i].m_primitiveDirection.ToString(), "Line");
                                     if (Arrows.Count > 0)
                                     {
                                         Primitives.AddRange(Arrows);
@@ -100,8 +98,7 @@ namespace FenmeFen.Background
                                 Primitives.Add(camerObject._primitive_Route[iKV + i]);
                                 if (VCDrule.m_primitves[i].m_primitiveDirection.ToString() != "0")
                                 {
-                                    List<System.Windows.Shapes.Path> Arrows = new List<System.Windows.Shapes.Path>();
-                                    Arrows = DrawArrows(imageViewerAddOn, camerObject._primitive_Route[iKV + i], VCDrule.m_primitves[i].m_primitiveDirection.ToString(), "Route");
+                                    List<System.Windows.Shapes.Path> Arrows = DrawArrows(imageViewerAddOn, camerObject._primitive_Route[iKV + i], VCDrule.m_primitves[i].m_primitiveDirection.ToString(), "Route");
                                     if (Arrows.Count > 0)
                                     {
                                         Primitives.AddRange(Arrows);
@@ -109,8 +106,7 @@ namespace FenmeFen.Background
                                 }
                                 // The route's outline polygon is built from per-node distances and
                                 // added as its own element.
-                                Polygon Points = new Polygon();
-                                Points = FindNodes(imageViewerAddOn, camerObject._primitive_Route[iKV + i], VCDrule.m_primitves[i].m_primitiveDistance, "Route", ImgWidth, ImgHeight);
+                                Polygon Points = FindNodes(imageViewerAddOn, camerObject._primitive_Route[iKV + i], VCDrule.m_primitves[i].m_primitiveDistance, "Route", ImgWidth, ImgHeight);
                                 Points.Stroke = new SolidColorBrush { Color = System.Windows.Media.Color.FromRgb(_colorObjectTrace.R, _colorObjectTrace.G, _colorObjectTrace.B) };
                                 Primitives.Add(Points);
                             }
@@ -119,7 +115,7 @@ namespace FenmeFen.Background
                             ++iKV;
                             iKV += i;
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
 
                         }
@@ -435,7 +431,7 @@ namespace FenmeFen.Background
                     if (i > 1)
                     {
                         // === Winkel zwischen Action und Node ===
-                        dSlope_d = AngleB(points.Points[i - 1], points.Points[i]); ;
+                        dSlope_d = AngleB(points.Points[i - 1], points.Points[i]);
                         // i > 1 makes sure i - 2 is a valid index.
                         dSlope_e = AngleB(points.Points[i - 2], points.Points[i - 1]);
 
