@@ -1974,17 +1974,17 @@ namespace FenmeFen.Background
                         var angle1 = AngleB(points.Points[indexLine - 1], points.Points[indexLine]);
                         var angle2 = AngleB(points.Points[indexLine], points.Points[indexLine + 1]);
                         var offset = 1.0;
-                        if ((angle2 * 180 / Math.PI) > 90 && (angle1 * 180 / Math.PI) < 90)
+                        if ((angle2 * Rad2Deg) > 90 && (angle1 * Rad2Deg) < 90)
                         {
                             offset = angle2 - angle1;
                         }
-                        else if ((angle1 * 180 / Math.PI) > 90 && (angle2 * 180 / Math.PI) < 90)
+                        else if ((angle1 * Rad2Deg) > 90 && (angle2 * Rad2Deg) < 90)
                         {
                             offset = angle1 - angle2;
                         }
                         else offset = 1.0;
 
-                        if ((angle2 * 180 / Math.PI) > 90)
+                        if ((angle2 * Rad2Deg) > 90)
                         {
                             // The rotation is about the view centre. It uses radians as a degree
                             // count, and the offset factor is a radian difference. The resulting
@@ -2011,17 +2011,17 @@ namespace FenmeFen.Background
                     var angle1 = AngleB(points.Points[indexLine - 1], points.Points[indexLine]);
                     var angle2 = AngleB(points.Points[indexLine], points.Points[indexLine + 1]);
                     var offset = 1.0;
-                    if ((angle2 * 180 / Math.PI) > 90 && (angle1 * 180 / Math.PI) < 90)
+                    if ((angle2 * Rad2Deg) > 90 && (angle1 * Rad2Deg) < 90)
                     {
                         offset = angle2 - angle1;
                     }
-                    else if ((angle1 * 180 / Math.PI) > 90 && (angle2 * 180 / Math.PI) < 90)
+                    else if ((angle1 * Rad2Deg) > 90 && (angle2 * Rad2Deg) < 90)
                     {
                         offset = angle1 - angle2;
                     }
                     else offset = 1.0;
 
-                    if ((angle2 * 180 / Math.PI) > 90)
+                    if ((angle2 * Rad2Deg) > 90)
                     {
                         RotateTransform rotateTransform = new System.Windows.Media.RotateTransform((angle2 - angle1), width / 2, height / 2);
                         Point newPoint2 = rotateTransform.Transform(new Point(((points.Points[indexLine].X) - (offset * distStart)), (points.Points[indexLine].Y)));
@@ -2071,17 +2071,17 @@ namespace FenmeFen.Background
                         double angle2B = AngleB(points.Points[indexLine - 1], points.Points[indexLine]);
                         double angle1B = AngleB(points.Points[indexLine - 2], points.Points[indexLine - 1]);
                         var offset = 1.0;
-                        if ((angle1B * 180 / Math.PI) > 90)
+                        if ((angle1B * Rad2Deg) > 90)
                         {
                             offset = (angle1B);
                         }
-                        else if ((angle2B * 180 / Math.PI) > 90)
+                        else if ((angle2B * Rad2Deg) > 90)
                         {
                             offset = (angle2B);
                         }
                         else offset = 1.0;
 
-                        if ((angle2B * 180 / Math.PI) > 90)
+                        if ((angle2B * Rad2Deg) > 90)
                         {
                             RotateTransform rotateTransform = new System.Windows.Media.RotateTransform((angle2B + angle1B), width / 2, height / 2);
                             Point newPoint2 = rotateTransform.Transform(new Point(((points.Points[indexLine - 1].X) + (offset * distStart)), (points.Points[indexLine - 1].Y)));
@@ -2106,17 +2106,17 @@ namespace FenmeFen.Background
                     double angle2B = AngleB(points.Points[indexLine - 1], points.Points[indexLine]);
                     double angle1B = AngleB(points.Points[indexLine - 2], points.Points[indexLine - 1]);
                     var offset = 1.0;
-                    if ((angle1B * 180 / Math.PI) > 90)
+                    if ((angle1B * Rad2Deg) > 90)
                     {
                         offset = (angle1B);
                     }
-                    else if ((angle2B * 180 / Math.PI) > 90)
+                    else if ((angle2B * Rad2Deg) > 90)
                     {
                         offset = (angle2B);
                     }
                     else offset = 1.0;
 
-                    if ((angle1B * 180 / Math.PI) > 90)
+                    if ((angle1B * Rad2Deg) > 90)
                     {
                         RotateTransform rotateTransform = new System.Windows.Media.RotateTransform((angle2B + angle1B), width / 2, height / 2);
                         Point newPoint2 = rotateTransform.Transform(new Point(((points.Points[indexLine - 1].X) + (offset * distnext)), (points.Points[indexLine - 1].Y)));
@@ -2337,7 +2337,7 @@ namespace FenmeFen.Background
                                     // the first outline point, in whole degrees, and is moved into
                                     // 0..359. For example, a point straight to the right, at (1.0,
                                     // 0.5), gives atan2(0, 0.5) = 0°.
-                                    var finalAngle = Convert.ToInt32(Math.Atan2(endktmpAngleX, endktmpAngleY) * 180 / Math.PI);
+                                    var finalAngle = Convert.ToInt32(Math.Atan2(endktmpAngleX, endktmpAngleY) * Rad2Deg);
                                     if (finalAngle < 0)
                                         finalAngle += 360;
 
