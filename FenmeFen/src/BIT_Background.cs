@@ -1178,9 +1178,9 @@ namespace FenmeFen.Background
                                 // The Route outline comes from FindNodes. It reads one distance
                                 // entry per route point, so the distance list must be at least as
                                 // long as the point list.
-                                Polygon arrowPath1 = FindNodes(imageViewerAddOn, camerObject._primitive_Route[primitiveCounter + indexPR], vcdRSu.m_primitves[indexPR].m_primitiveDistance, "Route", imageWidth, imageHeight);
-                                arrowPath1.Stroke = new SolidColorBrush() { Color = Color.FromRgb(_colorObjectTrace.R, _colorObjectTrace.G, _colorObjectTrace.B) };
-                                shapes.Add(arrowPath1);
+                                Polygon routeOutline = FindNodes(imageViewerAddOn, camerObject._primitive_Route[primitiveCounter + indexPR], vcdRSu.m_primitves[indexPR].m_primitiveDistance, "Route", imageWidth, imageHeight);
+                                routeOutline.Stroke = new SolidColorBrush() { Color = Color.FromRgb(_colorObjectTrace.R, _colorObjectTrace.G, _colorObjectTrace.B) };
+                                shapes.Add(routeOutline);
                             }
 
                             // The counter moves by one plus the current index on each primitive,
@@ -1638,12 +1638,12 @@ namespace FenmeFen.Background
                 {
                     bool isLastFrag = true;
 
-                    byte[] data1 = Ixdalin_CommonPluginFiles.MetadataExtractor.GetVCData(newContent.GetMetadataString(), ref isLastFrag);
+                    byte[] vcData = Ixdalin_CommonPluginFiles.MetadataExtractor.GetVCData(newContent.GetMetadataString(), ref isLastFrag);
                     // A packet that yields no data counts toward a retry budget, and a packet with
                     // data resets it. On the sixth empty packet in a row, the viewer's recorded and
                     // live handlers are detached, the overlay is cleared and the live source is
                     // closed. The property-changed and close handlers stay attached.
-                    if (data1 is null)
+                    if (vcData is null)
                     {
                         _cameraInfoLookUptable[imageViewerAddOn]._vcdDecoderetries = _cameraInfoLookUptable[imageViewerAddOn]._vcdDecoderetries + 1;
                         if (_cameraInfoLookUptable[imageViewerAddOn]._vcdDecoderetries > 5)
@@ -1665,7 +1665,7 @@ namespace FenmeFen.Background
                     }
                     // A false result is taken to mean the packet was a fragment or could not be
                     // decoded yet. Nothing is drawn until a complete packet decodes.
-                    if (!vcdDec.decodePacket(data1,isLastFrag)) return;
+                    if (!vcdDec.decodePacket(vcData,isLastFrag)) return;
                
 
                     // The position is written back only when a configuration item was found, a
@@ -2331,13 +2331,13 @@ namespace FenmeFen.Background
                                 camerObject._outOfBoundsMarker[primitiveCounter].Height = offHeight;
                                 if (obj.m_traj.Count > 0)
                                 {
-                                    var endktmpAngleX = obj.m_shape[0].Value - 0.5;
-                                    var endktmpAngleY = obj.m_shape[0].Key - 0.5;
+                                    var centreOffsetY = obj.m_shape[0].Value - 0.5;
+                                    var centreOffsetX = obj.m_shape[0].Key - 0.5;
                                     // finalAngle is measured from the image centre (0.5, 0.5) to
                                     // the first outline point, in whole degrees, and is moved into
                                     // 0..359. For example, a point straight to the right, at (1.0,
                                     // 0.5), gives atan2(0, 0.5) = 0°.
-                                    var finalAngle = Convert.ToInt32(Math.Atan2(endktmpAngleX, endktmpAngleY) * Rad2Deg);
+                                    var finalAngle = Convert.ToInt32(Math.Atan2(centreOffsetY, centreOffsetX) * Rad2Deg);
                                     if (finalAngle < 0)
                                         finalAngle += 360;
 

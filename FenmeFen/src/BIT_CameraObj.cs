@@ -69,7 +69,7 @@ namespace FenmeFen.Background
         public int KeepAliveCounter { get; set; }
 
         public ConfigurationItem CameraConfigItem { get; set; }
-        Object _ResponseMessageParser;
+        Object _responseReceiver;
 
         private FQID _CameraFQID;
 
@@ -158,7 +158,7 @@ namespace FenmeFen.Background
 
             // Every camera object receives every DriverResponse, so the handler has to filter by
             // SyncObject itself.
-            _ResponseMessageParser = EnvironmentManager.Instance.RegisterReceiver(new MessageReceiver(_ResponseHandler), new MessageIdFilter(MessageId.Control.DriverResponse));
+            _responseReceiver = EnvironmentManager.Instance.RegisterReceiver(new MessageReceiver(_ResponseHandler), new MessageIdFilter(MessageId.Control.DriverResponse));
             for (int i = 0; i < BCA_Definition.MAX_CONCURRENT_OBJECTS; i++)
             {
                 _shapes[i] = new System.Windows.Shapes.Polygon();
@@ -267,7 +267,7 @@ namespace FenmeFen.Background
         {
             _metadataSource?.Close();
             _metadataReplaySource?.Close();
-            EnvironmentManager.Instance.UnRegisterReceiver(_ResponseMessageParser);
+            EnvironmentManager.Instance.UnRegisterReceiver(_responseReceiver);
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace FenmeFen.Background
                 _primitive_Field[i] = null;
                 _primitive_Route[i] = null;
             }
-            EnvironmentManager.Instance.UnRegisterReceiver(_ResponseMessageParser);
+            EnvironmentManager.Instance.UnRegisterReceiver(_responseReceiver);
         }
 
         /// <summary>

@@ -106,9 +106,9 @@ namespace FenmeFen.Background
                                 }
                                 // The route's outline polygon is built from per-node distances and
                                 // added as its own element.
-                                Polygon Points = FindNodes(imageViewerAddOn, camerObject._primitive_Route[iKV + i], VCDrule.m_primitves[i].m_primitiveDistance, "Route", ImgWidth, ImgHeight);
-                                Points.Stroke = new SolidColorBrush { Color = System.Windows.Media.Color.FromRgb(_colorObjectTrace.R, _colorObjectTrace.G, _colorObjectTrace.B) };
-                                Primitives.Add(Points);
+                                Polygon routeOutline = FindNodes(imageViewerAddOn, camerObject._primitive_Route[iKV + i], VCDrule.m_primitves[i].m_primitiveDistance, "Route", ImgWidth, ImgHeight);
+                                routeOutline.Stroke = new SolidColorBrush { Color = System.Windows.Media.Color.FromRgb(_colorObjectTrace.R, _colorObjectTrace.G, _colorObjectTrace.B) };
+                                Primitives.Add(routeOutline);
                             }
                             // Together these two steps move iKV forward by i + 1 after each
                             // primitive, so slots grow faster than one per primitive.
